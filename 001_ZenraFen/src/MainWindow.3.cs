@@ -487,7 +487,7 @@ namespace ZenraFen
                     {
                         try
                         {
-                            privateLog = Diagnostics.ReadTail(targetRoot).log;
+                            privateLog = Diagnostics.ReadTail(targetRoot).Text;
                             if (session is null) diagnosticEvents = Diagnostics.FilterEvents(privateLog);
                         }
                         catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)

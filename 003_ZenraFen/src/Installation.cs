@@ -12,3 +12,13 @@ public sealed record Installation(
     PayloadFile[] Files,
     string State = "enabled",
     RegistryCompanionBinding? RegistryHelper = null);
+
+/// <summary>
+/// A managed file, relative to the game root, with its uppercase hex SHA-256.
+/// </summary>
+public sealed record PayloadFile(string Path, string Sha256);
+
+/// <summary>
+/// The release payload manifest (payload.json) beside the packaged files.
+/// </summary>
+public sealed record Payload(string Version, PayloadFile[] Files);

@@ -96,7 +96,7 @@ public static class ProbeRuntime
     if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) < sessionStartUtc)
       return ProbeRuntimeState.Waiting;
     // Only the text element of the tuple from Diagnostics.ReadTail is used.
-    var (text, _, _) = Diagnostics.ReadTail(root);
+    var (text, _) = Diagnostics.ReadTail(root);
     return Parse(text);
   }
 
