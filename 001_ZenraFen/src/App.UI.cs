@@ -207,7 +207,7 @@ public sealed partial class MainWindow:Window
         // asynchronous install.
         install.Click+=async(_,_)=>
         {
-            if(inspection.State==ModState.Present) Guard(()=>{Writable();Installer.SetEnabled(Root(),true);RefreshGame();});
+            if(inspection.State==ModState.Disabled) Guard(()=>{Writable();Installer.SetEnabled(Root(),true);RefreshGame();});
             else await InstallAsync();
         };
         launch.Click+=async(_,_)=>await LaunchAsync();
@@ -292,7 +292,7 @@ public sealed partial class MainWindow:Window
         }
         // Lists only game pads that have no slot assigned, joined with dots. The line collapses
         // when there are none.
-        detectedOnPlay.Text=string.Join(" · ",models.Where(d=>d.Kind==InputKind.GamePad&&d.Slot is null)
+        detectedOnPlay.Text=string.Join(" · ",models.Where(d=>d.Kind==InputKind.Controller&&d.Slot is null)
             .Select(d=>$"Detected: {d.Name} · {ControllerIdentity.ConnectionLabel(d.Connection)}"));
         detectedOnPlay.Visibility=detectedOnPlay.Text.Length>0?Visibility.Visible:Visibility.Collapsed;
         // A read error takes precedence over everything else, then the built-in default when no

@@ -16,15 +16,14 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ZenraFen.Authored;
-using ZenraFen.Visions.Input;
+using ZenraFen.Input;
 
 namespace ZenraFen;
 
 public sealed partial class MainWindow : Window {
   /// <summary>
   /// Recomputes the game and add-on state and derives every label, badge and button from it. When
-  /// the Guard body fails partway, the screen falls back to an unrecognised build with the Modified
+  /// the Guard body fails partway, the screen falls back to an unrecognised build with the Changed
   /// state.
   /// </summary>
   void RefreshGame() {
@@ -33,11 +32,11 @@ public sealed partial class MainWindow : Window {
     // this app. When true, the install button is hidden because there is nothing to update.
     var currentPayload = false;
     if (root is null) {
-      knownGame = false;  inspection = new(ModState.Unknown, "");
+      knownGame = false;  inspection = new(ModState.Missing, "");
       gameState.Text = "Game not found · choose its folder";
     } else {
       // A skipped or interrupted check must not inherit a previous game result.
-      knownGame = false;  inspection = new(ModState.Modified, "");
+      knownGame = false;  inspection = new(ModState.Changed, "");
       Guard(() => {
         // Recognition is an exact hash match of the game executable against one constant. Any
         // other build leaves knownGame false, which keeps installation and launch disabled below.
@@ -47,7 +46,7 @@ public sealed partial class MainWindow : Window {
         inspection = InstalledState.Inspect(Root());
         // The payload comparison runs only for an installed add-on, so a disabled or absent add-on
         // always keeps the install button visible.
-        if (inspection.State == ModState.Installed) {
+        if (inspection.State == ModState.Enabled) {
           currentPayload = Installer.MatchesPackagedPayload(
             Root(), Path.Combine(AppContext.BaseDirectory, "payload"));
         }
@@ -60,27 +59,27 @@ public sealed partial class MainWindow : Window {
     gameBadge.Set(knownGame ? Signal.Ready : Signal.Unavailable);
     gameDetail.Text = knownGame ? "Steam · tested build 15634602 · checked automatically" : "Find the game in Steam or choose its folder.";
     gameDetail.ToolTip = root;
-    // Unknown and any state not listed fall through to "Co-op not installed".
+    // Missing and any state not listed fall through to "Co-op not installed".
     installState.Text = inspection.State switch {
-      ModState.Installed => "Co-op enabled · " + inspection.Version,
+      ModState.Enabled => "Co-op enabled · " + inspection.Version,
       ModState.Disabled => "Co-op disabled",
-      ModState.Modified => "Managed files changed · review required",
+      ModState.Changed => "Managed files changed · review required",
       ModState.Conflict => "Existing loader or mods · automatic replacement blocked",
       _ => "Co-op not installed",
     };
-    // For example, Disabled gives "Enable co-op", Installed gives "Update co-op", and every other
+    // For example, Disabled gives "Enable co-op", Enabled gives "Update co-op", and every other
     // state gives "Install co-op".
     install.Content = inspection.State == ModState.Disabled ? "Enable co-op"
-      : inspection.State == ModState.Installed ? "Update co-op" : "Install co-op";
+      : inspection.State == ModState.Enabled ? "Update co-op" : "Install co-op";
     install.Visibility = currentPayload ? Visibility.Collapsed : Visibility.Visible;
-    modBadge.Set(inspection.State == ModState.Installed ? Signal.Ready
-      : inspection.State is ModState.Modified or ModState.Conflict ? Signal.Changed : Signal.Unavailable);
+    modBadge.Set(inspection.State == ModState.Enabled ? Signal.Ready
+      : inspection.State is ModState.Changed or ModState.Conflict ? Signal.Changed : Signal.Unavailable);
     // Priority is: an unrecognised game, then a running game, then an installed add-on. Example: a
     // known game that is closed and installed, with a payload that differs, shows "A co-op update
     // is available."
     installDetail.Text = !knownGame ? "Find your game in step 1."
       : running ? "Close the game before installation or changes."
-      : inspection.State == ModState.Installed ? currentPayload
+      : inspection.State == ModState.Enabled ? currentPayload
         ? "Ready to launch. Load a party save and press controller Start."
         : "A co-op update is available." : "Prepare co-op once. Your saved games stay in place.";
     launch.Content = running ? "Return to game ↗" : "Launch Visions of Mana ↗";

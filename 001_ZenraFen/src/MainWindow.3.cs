@@ -39,7 +39,7 @@ namespace ZenraFen
                 ("slow_zone", "Braking range", "How gently outward movement slows near the limit.")})
             {
                 var (key, name, help) = item;
-                s.Children.Add(Theme.Text(name, 15, emphasis: true));
+                s.Children.Add(Theme.Text(name, 15, bold: true));
                 s.Children.Add(Theme.Text(help, 12, Theme.Muted));
                 // MaxLength 4 caps typed input at four characters: 2400 fits, but 10000 cannot be
                 // typed.
@@ -310,7 +310,7 @@ namespace ZenraFen
                 // Observe receives the evidence, whether the game is running and the chosen
                 // timing. A null result means no new offer, and nothing changes.
                 var fresh = crashOffers.Observe(evidence, running,
-                    immediateCrashOffers.IsChecked is true ? CrashOfferTiming.Immediate : CrashOfferTiming.AfterGameExit);
+                    immediateCrashOffers.IsChecked is true ? CrashOfferTiming.Immediately : CrashOfferTiming.AfterGameExit);
                 if (fresh is null) return;
                 selectedCrash = fresh;
                 // A fresh offer enables the crash checkbox but leaves it unchecked, so evidence

@@ -169,16 +169,16 @@ public sealed partial class MainWindow : Window
             // to the current time.
             sessionStart = gameProcess?.StartedUtc ?? DateTime.UtcNow;
         }
-        // Roles are recomputed on every poll and only when there is a process, a root and a Ready
+        // Roles are recomputed on every poll and only when there is a process, a root and an Enabled
         // mod state; in any other case they become null.
-        currentRoles = found > 0 && root is not null && inspection.State == ModState.Ready
+        currentRoles = found > 0 && root is not null && inspection.State == ModState.Enabled
             ? NativeRolesSnapshot.ReadLog(Path.Combine(root, "UE4SS.log"), found, sessionStart, inspection.Version)
             : null;
         joinedRoles.Text = currentRoles?.Message ?? "Joined character roles: no current game observation.";
 
         // The game-side pad reader is passed the full path of the shipping executable next to the
-        // root and runs only for a known game in Ready state.
-        observedGamePads = root is null || !knownGame || inspection.State != ModState.Ready
+        // root and runs only for a known game in Enabled state.
+        observedGamePads = root is null || !knownGame || inspection.State != ModState.Enabled
             ? null
             : gamePadReader.Read(padProcess, Path.GetFullPath(Path.Combine(root, "VisionsofMana-Win64-Shipping.exe")), null);
 

@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
             if (box.IsDropDownOpen) return;
             var key = Equals(box.Tag, slot) ? (box.SelectedItem as ComboBoxItem)?.Tag as string : owner.displayLabels.Key(slot);
             var choices = new List<(string? Key, string Name)> { (null, "Automatic · detected possibilities") };
-            choices.AddRange(owner.models.Where(d => d.Kind == InputKind.Gamepad).DistinctBy(d => d.Key)
+            choices.AddRange(owner.models.Where(d => d.Kind == InputKind.Controller).DistinctBy(d => d.Key)
                 .Select(d => (d.Key, d.Name + " · " + ControllerIdentity.ConnectionLabel(d.Connection))));
             // Keeps a saved key selectable when its device isn't connected, so a refresh doesn't
             // silently drop the choice.
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
         private uint SelectedModel(ComboBox box)
         {
             var key = (box.SelectedItem as ComboBoxItem)?.Tag as string;
-            return owner.models.FirstOrDefault(device => device.Kind == InputKind.Gamepad && device.Key == key)?.PhysicalModel ?? 0;
+            return owner.models.FirstOrDefault(device => device.Kind == InputKind.Controller && device.Key == key)?.PhysicalModel ?? 0;
         }
 
         internal void ResetToPackage()

@@ -365,7 +365,7 @@ public sealed partial class MainWindow : Window
         stack.Children.Add(enabled);
         // Game-kind models only, one per key, sorted by name and then key so the list order is the
         // same each time.
-        var result = models.Where(model => model.Kind == InputKind.Game)
+        var result = models.Where(model => model.Kind == InputKind.Controller)
             .DistinctBy(model => model.Key)
             .OrderBy(model => model.Name)
             .ThenBy(model => model.Key)
@@ -519,7 +519,7 @@ public sealed partial class MainWindow : Window
         [
             new("desktop", "Keyboard + mouse · Windows input", null)
         ];
-        devices.AddRange(models.Where(d => d.Kind == InputKind.Game).DistinctBy(d => d.Key).Select(d => new ControlsDevice(d.Key, $"{d.Name} · {ControllerIdentity.ConnectionLabel(d.Connection)}", d)));
+        devices.AddRange(models.Where(d => d.Kind == InputKind.Controller).DistinctBy(d => d.Key).Select(d => new ControlsDevice(d.Key, $"{d.Name} · {ControllerIdentity.ConnectionLabel(d.Connection)}", d)));
         var observedMask = observedGamePads?.ConnectedMask ?? lastSystemPadMask;
         // For example a mask of 0b0011 adds "game:0" and "game:1", labeled GAME or SYSTEM by the
         // mask's source.

@@ -31,6 +31,34 @@ internal static class PhysicalPadObservation {
         return (verified.TouchModel, verified.PadModel);
     }
 
+    /// <summary>
+    /// The helper role: while the launcher runs, samples the verified pair every 50 ms and writes
+    /// each changed sample as one JSON line with its tick. Input is captured only while a window of
+    /// another process than the launcher is in front. Without a verified pair, or when the launcher
+    /// is not running, it ends with exit code 2.
+    /// </summary>
+    internal static void Run(int launcherPid) {
+        if (SelectedModels(Path.GetDirectoryName(RegistryCompanionBinding.ConfigPath)!) is not { } models) {
+            Environment.ExitCode = 2;
+            return;
+        }
+        Process launcher;
+        try { launcher = Process.GetProcessById(launcherPid); }
+        catch (ArgumentException) { Environment.ExitCode = 2; return; }
+        using (launcher) {
+            var observer = new ZenraFen.Input.PhysicalControllerModels.Observer();
+            ZenraFen.Input.PhysicalControllerModels.Sample? last = null;
+            while (!launcher.WaitForExit(50)) {
+                GetWindowThreadProcessId(GetForegroundWindow(), out var front);
+                var sample = observer.Read(models.Touch, models.Pad, front != (uint)launcherPid);
+                if (sample == last) continue;
+                last = sample;
+                Console.WriteLine(sample is not { } value ? $"{{\"tick\":{GetTickCount64()},\"ok\":false}}"
+                    : $"{{\"tick\":{GetTickCount64()},\"ok\":true,\"touch\":{value.PrimaryToken},\"pad\":{value.SecondaryToken},\"touchGesture\":\"{value.Primary}\",\"padGesture\":\"{value.Secondary}\"}}");
+            }
+        }
+    }
+
     internal static Process? Start(Process? observer) {
         if (observer is not null) {
             if (!observer.HasExited) return observer;

@@ -162,6 +162,9 @@ internal static class Theme {
     }
 }
 
+/// <summary>What a status badge shows: green for Ready and Active, red for Missing, amber otherwise.</summary>
+internal enum Signal { Ready, Missing, Unavailable, Proceed, Optional, Changed, Attention, Active }
+
 internal sealed class StatusBadge : Border {
     /// <summary>
     /// Holds the last signal shown. It is null until the first Set, so that call is never skipped.

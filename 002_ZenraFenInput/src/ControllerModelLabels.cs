@@ -12,6 +12,14 @@ public sealed class ControllerModelLabels
 {
     private readonly Dictionary<int, string> slots = [];
 
+    public ControllerModelLabels() { }
+
+    /// <summary>One key or null per slot, from slot 0 on.</summary>
+    public ControllerModelLabels(string?[] keys)
+    {
+        for (var slot = 0; slot < keys.Length; slot++) Set(slot, keys[slot]);
+    }
+
     public string? Key(int slot) => slots.GetValueOrDefault(slot);
 
     public void Set(int slot, string? key)

@@ -16,6 +16,9 @@ using System.Security.Cryptography;
 
 namespace ZenraFen;
 
+/// <summary>One native key or mouse button name.</summary>
+public readonly record struct NativeKeyBinding(string Name);
+
 /// <summary>User-editable native keyboard bindings.</summary>
 public sealed class NativeKeyboardSettings
 {
@@ -37,6 +40,27 @@ public sealed class NativeKeyboardSettings
     /// </summary>
     public NativeKeyboardSettings(IEnumerable<KeyValuePair<string, string>> values)
     { Values = new Dictionary<string, string>(values); Validate(); }
+    /// <summary>
+    /// One shown binding for a draft; the full set is validated when it is saved.
+    /// </summary>
+    public NativeKeyboardSettings(string control, string key)
+    { Values = new Dictionary<string, string> { [control] = key }; }
+    /// <summary>
+    /// Maps a pressed key's name to its native name, Space to SpaceBar; only the native keys of the
+    /// defaults and B, I, N, V are accepted.
+    /// </summary>
+    public static bool TryFromKey(Enum key, out NativeKeyBinding binding)
+        => TryNative(key.ToString() == "Space" ? "SpaceBar" : key.ToString(), out binding);
+    /// <summary>
+    /// Left and Right become LeftMouseButton and RightMouseButton; other buttons are refused.
+    /// </summary>
+    public static bool TryFromMouseButton(Enum button, out NativeKeyBinding binding)
+        => TryNative(button.ToString() + "MouseButton", out binding);
+    static bool TryNative(string name, out NativeKeyBinding binding)
+    {
+        binding = new(name);
+        return Defaults.Values.Contains(name) || name is "B" or "I" or "N" or "V";
+    }
     /// <summary>
     /// True only when control is a known action and key is that action's own default or one of the
     /// four spare keys; for example Jump may be SpaceBar or N, but not W.
@@ -196,7 +220,7 @@ public sealed record NativeInputRoute(string Mode, int Primary, int Secondary, s
         if (ReadPhysicalFile(path) is not null)
             File.Delete(path);
     }
-    public static (string Assignment, uint Primary, uint Secondary)? ReadPhysicalModels(string folder)
+    public static (string Assignment, uint TouchModel, uint PadModel)? ReadPhysicalModels(string folder)
         => ReadPhysicalFile(PathFor(folder, PhysicalName));
     static (string, uint, uint)? ReadPhysicalFile(string path)
     {

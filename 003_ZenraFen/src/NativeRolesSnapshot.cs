@@ -58,3 +58,36 @@ public sealed record NativeRolesSnapshot(string Phase, NativeRole[] Players)
         return latest;
     }
 }
+
+/// <summary>The newest native join state that the co-op adapter logged since the session began.</summary>
+public sealed record NativeSessionState(string Phase)
+{
+    private const string Marker = "[VisionsAdapter] SESSION ";
+
+    public string Message => "Native join · " + Phase;
+
+    public static NativeSessionState? ReadLog(string path, DateTime startedUtc)
+    {
+        if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) < startedUtc) return null;
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        stream.Seek(Math.Max(0, stream.Length - 64 * 1024), SeekOrigin.Begin);
+        using var reader = new StreamReader(stream, Encoding.UTF8);
+        NativeSessionState? latest = null;
+        foreach (var line in reader.ReadToEnd().Split('\n'))
+        {
+            var start = line.IndexOf(Marker, StringComparison.Ordinal);
+            if (start < 0 || line.Length > 8192) continue;
+            try
+            {
+                using var document = JsonDocument.Parse(line[(start + Marker.Length)..].Trim(), new JsonDocumentOptions { MaxDepth = 2 });
+                var root = document.RootElement;
+                var phase = root.GetProperty("phase").GetString() ?? "";
+                if (root.GetProperty("schema").GetInt32() != 1 || root.GetProperty("time").GetInt64() < new DateTimeOffset(startedUtc).ToUnixTimeSeconds() ||
+                    phase.Length is 0 or > 32 || phase.Any(c => c is not (>= 'a' and <= 'z' or '-'))) continue;
+                latest = new(phase);
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException or FormatException) { }
+        }
+        return latest;
+    }
+}

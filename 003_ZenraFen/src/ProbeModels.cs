@@ -9,6 +9,6 @@ namespace ZenraFen;
 
 public enum ModState { Missing, Enabled, Disabled, Changed, Conflict }
 
-public enum ProbeRuntimeState { Waiting, Ready, DispatchPending, DispatchReady, SnapshotPending, SnapshotUnvalidated, SnapshotFailed, InspectionPending, InspectionComplete, InspectionBlocked, InspectionFailed, ObjectArrayScanFailed, InitializationFailed }
+public enum ProbeRuntimeState { Waiting, Ready, DispatchPending, DispatchReady, SnapshotPending, SnapshotUnvalidated, SnapshotFailed, InspectionPending, InspectionComplete, InspectionBlocked, InspectionFailed, ObjectArrayScanFailed, InitializationFailed, Missing, Unreadable, TooLarge, Stale }
 
 public enum CrashOfferTiming { AfterGameExit, Immediately }

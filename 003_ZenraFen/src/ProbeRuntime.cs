@@ -101,7 +101,7 @@ public static class ProbeRuntime
   }
 
   /// <summary>Actionable, non-blocking player copy for F7 runtime states.</summary>
-  public static string Message(ProbeRuntimeState state) => state switch
+  public static string Message(ProbeRuntimeState? state) => state switch
   {
     ProbeRuntimeState.ObjectArrayScanFailed =>
       "Engine probe unavailable: UE4SS could not locate GUObjectArray. " +

@@ -1,0 +1,28 @@
+/*
+ * Stand-ins for the two native registry helper roles. The real roles serve and read the game's
+ * Windows registry state for the launcher; that work is not rebuilt here. The server stays up
+ * while its launcher runs and serves nothing; the reader answers every request with a refusal in
+ * the JSON form the input reader uses.
+ */
+using System.Diagnostics;
+
+namespace ZenraFen;
+
+internal static class NativeRegistryServer
+{
+    /// <summary>A launcher that is not running ends with exit code 2.</summary>
+    internal static void Run(int launcherPid)
+    {
+        try { using var launcher = Process.GetProcessById(launcherPid); launcher.WaitForExit(); }
+        catch (ArgumentException) { Environment.ExitCode = 2; }
+    }
+}
+
+internal static class NativeRegistryObservation
+{
+    internal static void Run(string encoded)
+    {
+        Console.Write("{\"schema\":1,\"ok\":false,\"errorType\":\"NotSupportedException\",\"errorCode\":\"registry-observation-unavailable\"}");
+        Environment.ExitCode = 2;
+    }
+}
