@@ -60,4 +60,15 @@ public class ProbeTests
         Assert.Null(NativeInputRecovery.Parse(recovery.Replace("\"successes\":1", "\"successes\":3"), 7, Start, null));
         Assert.Null(NativeInputRecovery.Parse(recovery, 8, Start, null));
     }
+
+    [Fact]
+    public void NativeSessionStateIsTheNewestValidLineOfThisSession()
+    {
+        using var temp = new TempFolder();
+        var log = temp.File("UE4SS.log", "[VisionsAdapter] SESSION {\"schema\":1,\"time\":1700000002,\"phase\":\"joined\"}\n" +
+            "[VisionsAdapter] SESSION {\"schema\":1,\"time\":1700000003,\"phase\":\"Left\"}\n" +
+            "[VisionsAdapter] SESSION {\"schema\":1,\"time\":1699999999,\"phase\":\"waiting\"}\n");
+        Assert.Equal("Native join · joined", NativeSessionState.ReadLog(log, Start)!.Message);
+        Assert.Null(NativeSessionState.ReadLog(log, DateTime.UtcNow.AddMinutes(1)));
+    }
 }
