@@ -85,14 +85,5 @@ public sealed partial record NativeInputRecovery(string Phase, int Attempts, int
     };
 
     public static NativeInputRecovery? ReadLog(string path, int pid, DateTime startedUtc)
-    {
-        // A log last written before the process started belongs to an earlier run, so it gives
-        // null.
-        if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) < startedUtc) return null;
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        // Only the last 64 KiB is read: in a 200 KiB log, reading starts at 136 KiB.
-        stream.Seek(Math.Max(0, stream.Length - 64 * 1024), SeekOrigin.Begin);
-        using var reader = new StreamReader(stream, Encoding.UTF8);
-        return Parse(reader.ReadToEnd(), pid, startedUtc, null);
-    }
+        => SessionLog.Tail(path, startedUtc) is { } text ? Parse(text, pid, startedUtc, null) : null;
 }

@@ -1,7 +1,7 @@
 /*
  * The joined character roles that the co-op adapter reports in its log for the current process.
  * ReadLog reads the last 64 KiB of a log written since the process started and keeps the newest
- * ROLES line of this process and mod version.
+ * ROLES line of this process and mod version. SessionLog reads that tail for every adapter line.
  */
 using System.Text;
 using System.Text.Json;
@@ -19,13 +19,7 @@ public sealed record NativeRolesSnapshot(string Phase, NativeRole[] Players)
         string.Join("\n", Players.Select((p, i) => $"Player {i + 1}: {p.Name} · game slot {p.ControllerId}")));
 
     public static NativeRolesSnapshot? ReadLog(string path, int pid, DateTime startedUtc, string version)
-    {
-        if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) < startedUtc) return null;
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        stream.Seek(Math.Max(0, stream.Length - 64 * 1024), SeekOrigin.Begin);
-        using var reader = new StreamReader(stream, Encoding.UTF8);
-        return Parse(reader.ReadToEnd(), pid, startedUtc, version);
-    }
+        => SessionLog.Tail(path, startedUtc) is { } text ? Parse(text, pid, startedUtc, version) : null;
 
     /// <summary>
     /// A line counts with schema 1, this pid and version, a time at or after the start, a phase of
@@ -68,12 +62,8 @@ public sealed record NativeSessionState(string Phase)
 
     public static NativeSessionState? ReadLog(string path, DateTime startedUtc)
     {
-        if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) < startedUtc) return null;
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        stream.Seek(Math.Max(0, stream.Length - 64 * 1024), SeekOrigin.Begin);
-        using var reader = new StreamReader(stream, Encoding.UTF8);
         NativeSessionState? latest = null;
-        foreach (var line in reader.ReadToEnd().Split('\n'))
+        foreach (var line in SessionLog.Tail(path, startedUtc)?.Split('\n') ?? [])
         {
             var start = line.IndexOf(Marker, StringComparison.Ordinal);
             if (start < 0 || line.Length > 8192) continue;
@@ -89,5 +79,21 @@ public sealed record NativeSessionState(string Phase)
             catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException or FormatException) { }
         }
         return latest;
+    }
+}
+
+/// <summary>The tail of a log that the adapter and its companions write during one game process.</summary>
+internal static class SessionLog
+{
+    public static string? Tail(string path, DateTime startedUtc)
+    {
+        // A log last written before the process started belongs to an earlier run, so it gives
+        // null.
+        if (!File.Exists(path) || File.GetLastWriteTimeUtc(path) < startedUtc) return null;
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        // Only the last 64 KiB is read: in a 200 KiB log, reading starts at 136 KiB.
+        stream.Seek(Math.Max(0, stream.Length - 64 * 1024), SeekOrigin.Begin);
+        using var reader = new StreamReader(stream, Encoding.UTF8);
+        return reader.ReadToEnd();
     }
 }
