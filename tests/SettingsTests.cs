@@ -95,4 +95,13 @@ public class SettingsTests
         // With no other connected slot the player stays.
         Assert.Equal(plan, plan.Refresh(0b0001, false, false, false));
     }
+
+    [Fact]
+    public void RefreshKeepsPlansThatApplyAccepts()
+    {
+        // One pad on slot 0 with keyboard + controller: player 2 is not moved onto player 1's slot.
+        Assert.Equal(1, NativeInputRoute.FromAssignment(InputAssignment.Default.Refresh(0b0001, false, false, false)).Secondary);
+        // Two controllers with slot 0 missing: player 1 keeps it and player 2 moves to slot 1.
+        Assert.Equal(1, NativeInputRoute.FromAssignment(new InputAssignment(true, 0, 2, 0, false, 1).Refresh(0b0010, false, false, false)).Secondary);
+    }
 }

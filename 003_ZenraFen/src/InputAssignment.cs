@@ -83,6 +83,8 @@ public sealed record InputAssignment(bool TwoControllers, int Player1Slot, int P
     /// Moves each player whose slot is neither connected nor reserved in SteamMask to the lowest
     /// connected slot no other player uses. The plan is left alone while the game runs, a dropdown
     /// is open or the user has unsaved edits, and a player stays put when no free slot is connected.
+    /// Player 1 keeps slot 0 with two controllers and no other player is moved onto slot 0, the
+    /// route that NativeInputRoute.FromAssignment accepts.
     /// </summary>
     public InputAssignment Refresh(int connectedMask, bool gameRunning, bool dropDownOpen, bool edited)
     {
@@ -94,9 +96,9 @@ public sealed record InputAssignment(bool TwoControllers, int Player1Slot, int P
             var free = Enumerable.Range(0, 4).Where(s => (connectedMask & 1 << s) != 0 && !others.Contains(s)).ToArray();
             return free.Length == 0 ? slot : free[0];
         }
-        if (TwoControllers) result = result with { Player1Slot = Replace(result.Player1Slot, result.Player2Slot, ThirdPlayer ? result.Player3Slot : -1) };
-        result = result with { Player2Slot = Replace(result.Player2Slot, TwoControllers ? result.Player1Slot : -1, ThirdPlayer ? result.Player3Slot : -1) };
-        if (ThirdPlayer) result = result with { Player3Slot = Replace(result.Player3Slot, TwoControllers ? result.Player1Slot : -1, result.Player2Slot) };
+        if (TwoControllers && Player1Slot != 0) result = result with { Player1Slot = Replace(result.Player1Slot, result.Player2Slot, ThirdPlayer ? result.Player3Slot : -1) };
+        result = result with { Player2Slot = Replace(result.Player2Slot, 0, TwoControllers ? result.Player1Slot : -1, ThirdPlayer ? result.Player3Slot : -1) };
+        if (ThirdPlayer) result = result with { Player3Slot = Replace(result.Player3Slot, 0, TwoControllers ? result.Player1Slot : -1, result.Player2Slot) };
         return result;
     }
 }
