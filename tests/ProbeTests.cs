@@ -65,10 +65,11 @@ public class ProbeTests
     public void NativeSessionStateIsTheNewestValidLineOfThisSession()
     {
         using var temp = new TempFolder();
-        var log = temp.File("UE4SS.log", "[VisionsAdapter] SESSION {\"schema\":1,\"time\":1700000002,\"phase\":\"joined\"}\n" +
-            "[VisionsAdapter] SESSION {\"schema\":1,\"time\":1700000003,\"phase\":\"Left\"}\n" +
-            "[VisionsAdapter] SESSION {\"schema\":1,\"time\":1699999999,\"phase\":\"waiting\"}\n");
-        Assert.Equal("Native join · joined", NativeSessionState.ReadLog(log, Start)!.Message);
+        const string State = "[VisionsAdapter] STATE {\"schema\":1,\"version\":\"0.1.0-alpha.3\",\"phase\":\"joined-unaccepted\",\"time\":1700000002,\"humanInputAccepted\":false,\"detail\":\"\"}\n";
+        // A newer line that accepts human input, and one from before the session, are skipped.
+        var log = temp.File("UE4SS.log", State + State.Replace("joined-unaccepted", "restored").Replace(":false", ":true") +
+            State.Replace("joined-unaccepted", "creating").Replace("1700000002", "1699999999"));
+        Assert.Equal("Native join · joined-unaccepted", NativeSessionState.ReadLog(log, Start)!.Message);
         Assert.Null(NativeSessionState.ReadLog(log, DateTime.UtcNow.AddMinutes(1)));
     }
 }

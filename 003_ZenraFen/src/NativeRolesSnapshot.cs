@@ -56,30 +56,12 @@ public sealed record NativeRolesSnapshot(string Phase, NativeRole[] Players)
 /// <summary>The newest native join state that the co-op adapter logged since the session began.</summary>
 public sealed record NativeSessionState(string Phase)
 {
-    private const string Marker = "[VisionsAdapter] SESSION ";
-
     public string Message => "Native join · " + Phase;
 
+    /// <summary>The newest STATE line that Diagnostics.FilterEvents accepts, with a time at or after the start.</summary>
     public static NativeSessionState? ReadLog(string path, DateTime startedUtc)
-    {
-        NativeSessionState? latest = null;
-        foreach (var line in SessionLog.Tail(path, startedUtc)?.Split('\n') ?? [])
-        {
-            var start = line.IndexOf(Marker, StringComparison.Ordinal);
-            if (start < 0 || line.Length > 8192) continue;
-            try
-            {
-                using var document = JsonDocument.Parse(line[(start + Marker.Length)..].Trim(), new JsonDocumentOptions { MaxDepth = 2 });
-                var root = document.RootElement;
-                var phase = root.GetProperty("phase").GetString() ?? "";
-                if (root.GetProperty("schema").GetInt32() != 1 || root.GetProperty("time").GetInt64() < new DateTimeOffset(startedUtc).ToUnixTimeSeconds() ||
-                    phase.Length is 0 or > 32 || phase.Any(c => c is not (>= 'a' and <= 'z' or '-'))) continue;
-                latest = new(phase);
-            }
-            catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException or FormatException) { }
-        }
-        return latest;
-    }
+        => SessionLog.Tail(path, startedUtc)?.Split('\n').Select(Diagnostics.AdapterState)
+            .LastOrDefault(s => s?.Time >= new DateTimeOffset(startedUtc).ToUnixTimeSeconds()) is { } state ? new(state.Phase) : null;
 }
 
 /// <summary>The tail of a log that the adapter and its companions write during one game process.</summary>
