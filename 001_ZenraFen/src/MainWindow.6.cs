@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
     {
         var dialog = new OpenFolderDialog { Title = "Choose the Visions of Mana folder" };
         if (dialog.ShowDialog(this) != true) return;
-        root = dialog.FolderName;
+        root = Installer.BinaryDirectory(dialog.FolderName);
         RefreshGame();
     }
 
@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Window
         stack.Children.Add(Theme.Text("Keyboard test", 16, null, true));
         var result = Theme.Text("Click here, then press a key.", 12, Theme.Muted);
         var box = new Border { Focusable = true, Background = Theme.Brush("#0D2037"), Padding = new Thickness(12), Child = result };
-        box.MouseDown += (_, _) => box.Focus();
+        box.MouseDown += (_, e) => { box.Focus(); e.Handled = true; };
         box.KeyDown += (_, e) => { result.Text = "Pressed: " + (e.Key == Key.System ? e.SystemKey : e.Key); e.Handled = true; };
         stack.Children.Add(box);
         return Theme.Card(stack);
@@ -273,10 +273,11 @@ public sealed partial class MainWindow : Window
         foreach (var element in new UIElement[] { inventory, live, routeMode, firstRoute, firstController, desktopInfo, Theme.Text("PLAYER 2 · GAME SLOT", 10, Theme.Muted, true), slotBox, reserve, note, labels })
             stack.Children.Add(element);
         var roles = Theme.Stack();
-        foreach (var element in new UIElement[] { pickLabel, firstPick, Theme.Text("PLAYER 2 CONTROLLER", 10, Theme.Muted, true), secondPick, bindingStatus, feedback,
+        foreach (var element in new UIElement[] { pickLabel, firstPick, Theme.Text("PLAYER 2 CONTROLLER", 10, Theme.Muted, true), secondPick, bindingStatus,
             Buttons(Button("Bind physical roles", picker.Apply), Button("Use applied game slots", picker.ResetToPackage), Button("Save player labels", picker.Save)) })
             roles.Children.Add(element);
         stack.Children.Add(new Expander { Header = "Physical controller roles", Content = roles, Foreground = Theme.Muted, Margin = new Thickness(0, 8, 0, 8) });
+        stack.Children.Add(feedback);
         stack.Children.Add(Buttons(Button("Apply for next game", devices.ApplyClicked), Button("Save plan", devices.SaveClicked),
             Button("Set up controllers…", devices.SetupControllers), Button("Cancel", devices.CancelClicked)));
         routeMode.SelectionChanged += devices.RouteChanged; routeMode.SelectionChanged += picker.Changed;
