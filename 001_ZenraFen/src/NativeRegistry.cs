@@ -1,8 +1,8 @@
 /*
- * Stand-ins for the two native registry helper roles. The real roles serve and read the game's
- * Windows registry state for the launcher; that work is not rebuilt here. The server stays up
- * while its launcher runs and serves nothing; the reader answers every request with a refusal in
- * the JSON form the input reader uses.
+ * Stand-ins for the two native registry helper roles that Program.Main starts. They keep the roles'
+ * command-line form and exit codes; what the real roles serve, how and to whom is not defined by
+ * this code. The server stays up while its launcher runs and serves nothing; the reader answers
+ * every request with a refusal in the JSON form the input reader uses.
  */
 using System.Diagnostics;
 
