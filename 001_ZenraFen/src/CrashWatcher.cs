@@ -20,10 +20,12 @@ internal sealed class CrashWatcher
         ? Directory.EnumerateFiles(Folder, "CrashContext.runtime-xml", SearchOption.AllDirectories)
         : [];
 
-    /// <summary>Only a process whose image lies under the selected game root counts.</summary>
+    /// <summary>
+    /// The observation comes from GameProcessObservation.Read(root), which already matched its image
+    /// to the root's game executable, so its process is recorded as it is.
+    /// </summary>
     internal void ObserveProcess(ProcessImageObservation observation, string? root)
     {
-        if (root is null || !Path.GetFullPath(observation.ImagePath).StartsWith(Path.GetFullPath(root), StringComparison.OrdinalIgnoreCase)) return;
         lock (gate) observed.Add(observation.ProcessId);
     }
 
