@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
                 owner.SaveModelDisplay(labels, owner.showModelEstimates);
                 feedback.Text = "Player device labels saved. Input routes and joined characters are unchanged.";
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException)
             {
                 feedback.Text = ex.Message;
             }

@@ -231,11 +231,12 @@ public sealed partial class MainWindow : Window
             // Rejects a missing choice or the same entry for both players.
             if (first is null || second is null || first == second)
             { feedback.Text = "Choose different matching devices for Player 1 and Player 2."; return; }
-            // Sets slots 0 and 1 on the current label object in place; slots 2 and 3 keep their
-            // remembered keys, and visibility keeps its current value.
-            displayLabels.Set(0, first.Key);
-            displayLabels.Set(1, second.Key);
-            SaveModelDisplay(displayLabels, showModelEstimates);
+            // Sets slots 0 and 1 on a copy of the current labels, so a failed save leaves them in
+            // effect; slots 2 and 3 keep their remembered keys, and visibility keeps its current value.
+            var labels = ControllerModelLabels.Parse(displayLabels.Serialize());
+            labels.Set(0, first.Key);
+            labels.Set(1, second.Key);
+            SaveModelDisplay(labels, showModelEstimates);
             feedback.Text = $"Player 1 matched with {first.Label}; Player 2 matched with {second.Label}. Selected slots, roles and routes were not changed.";
         });
         save.IsEnabled = !preview && modelDisplayFileValid;
