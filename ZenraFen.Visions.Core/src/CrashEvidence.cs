@@ -20,13 +20,13 @@ public sealed record CrashEvidence(string ContextSha256, string Correlation, str
         var properties = document.Root?.Name == "FGenericCrashContext"
             ? document.Root.Elements("RuntimeProperties").ToArray()
             : Array.Empty<XElement>();
-        var properties0 = properties.Length == 1 ? properties[0] : null;
-        if (properties0 is null
-            || properties0.Elements("CrashType").Count() != 1 || properties0.Elements("ProcessId").Count() != 1)
+        var runtime = properties.Length == 1 ? properties[0] : null;
+        if (runtime is null
+            || runtime.Elements("CrashType").Count() != 1 || runtime.Elements("ProcessId").Count() != 1)
             throw new InvalidDataException("An unambiguous Unreal crash context is required.");
-        var type = (string?)properties0.Element("CrashType");
+        var type = (string?)runtime.Element("CrashType");
         if (type is not ("Crash" or "Assert" or "Ensure")) throw new InvalidDataException("Not a recognised Unreal crash context.");
-        if (!int.TryParse((string?)properties0.Element("ProcessId"), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var pid) || pid <= 0)
+        if (!int.TryParse((string?)runtime.Element("ProcessId"), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var pid) || pid <= 0)
             throw new InvalidDataException("A valid crash process identity is required.");
         var observed = observedProcesses.Contains(pid);
         return new(Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), observed ? "observed-game-process" : "game-crash-folder", type!);

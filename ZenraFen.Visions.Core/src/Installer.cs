@@ -316,10 +316,10 @@ public sealed class Installer
     public static string Uninstall(string root)
     {
         Stopped();Installation installed=ReadInstalled(root)??throw new IOException("No managed installation found.");
-        string furnitureConfig=Path.Combine(root,"VTableLayout.ini");
+        string layoutConfig=Path.Combine(root,"VTableLayout.ini");
         // When the manifest does not own VTableLayout.ini, anything at that path blocks uninstall:
         // a file, a folder, or a link whose target is missing, which LinkTarget still reports.
-        if(!installed.Files.Any(f=>f.Path=="VTableLayout.ini")&&(File.Exists(furnitureConfig)||Directory.Exists(furnitureConfig)||new FileInfo(furnitureConfig).LinkTarget is not null))
+        if(!installed.Files.Any(f=>f.Path=="VTableLayout.ini")&&(File.Exists(layoutConfig)||Directory.Exists(layoutConfig)||new FileInfo(layoutConfig).LinkTarget is not null))
             throw new IOException("Additional VTableLayout.ini must be retained and removed by its owner before probe uninstall.");
         if(HasForeignSignatures(root,installed.Files))throw new IOException("Other engine signatures now use this loader. Automatic uninstall stopped.");
         // Owned files that are missing are tolerated, but any present file with a different hash

@@ -84,10 +84,10 @@ public sealed partial class Profile
         // Groups keyboard bindings by assigned key and reports each key used more than once; [9..]
         // drops the 9-character "keyboard." prefix, so keyboard.Jump is listed as Jump.
         foreach(var duplicate in Values.Where(v=>v.Key.StartsWith("keyboard.")).GroupBy(v=>v.Value).Where(g=>g.Count()>1)) errors.Add(duplicate.Key+" is assigned to several gameplay actions: "+string.Join(", ",duplicate.Select(g=>g.Key[9..]))+".");
-        string[] movement=["R","F","Z","X"];
+        string[] menuKeys=["R","F","Z","X"];
         // R, F, Z and X are the fixed defaults of Items, Abilities, Previous and Next, so the
         // eight remappable actions may not take them.
-        foreach(var reserved in Values.Where(v=>new[]{"keyboard.W","keyboard.S","keyboard.A","keyboard.D","keyboard.Jump","keyboard.Attack","keyboard.Strong","keyboard.StrongAlt"}.Contains(v.Key))) if(movement.Contains(reserved.Value)) errors.Add(reserved.Value+" is reserved by this plan's menu actions; choose another key.");
+        foreach(var reserved in Values.Where(v=>new[]{"keyboard.W","keyboard.S","keyboard.A","keyboard.D","keyboard.Jump","keyboard.Attack","keyboard.Strong","keyboard.StrongAlt"}.Contains(v.Key))) if(menuKeys.Contains(reserved.Value)) errors.Add(reserved.Value+" is reserved by this plan's menu actions; choose another key.");
         foreach(var fixedAction in new[]{"Previous","Next","Items","Abilities"}) if(this["keyboard."+fixedAction]!=Defaults["keyboard."+fixedAction]) errors.Add(fixedAction+" is fixed in this profile schema. The probe does not apply gameplay bindings.");
         return errors;
     }

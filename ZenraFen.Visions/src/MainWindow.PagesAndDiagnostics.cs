@@ -61,10 +61,10 @@ namespace ZenraFen
                 // the boxes via ShownCamera() and returns the distances it stored, which are shown
                 // back in the boxes and the applied line.
                 Writable();
-                var count = NativeCameraSettings.Save(data, ShownCamera());
-                ShowCamera(count);
+                var applied = NativeCameraSettings.Save(data, ShownCamera());
+                ShowCamera(applied);
                 // Example: the recommended values give "Applied distances: 1000 / 1400 / 200."
-                cameraApplied.Text = $"Applied distances: {count.Warning} / {count.Limit} / {count.SlowZone}.";
+                cameraApplied.Text = $"Applied distances: {applied.Warning} / {applied.Limit} / {applied.SlowZone}.";
                 // The draft text is set after ShowCamera, so the unsaved notice is not left behind
                 // if refilling the boxes raises TextChanged.
                 cameraDraft.Text = "Saved. Restart Visions of Mana after changes.";

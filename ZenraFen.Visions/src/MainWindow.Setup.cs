@@ -232,11 +232,11 @@ public sealed partial class MainWindow : Window
         => new PhysicalModelPicker(this, labelFirst, firstLabel, route, labelSecond, secondary, new TextBlock(), new TextBlock()).UpdateVisibility();
 
     /// <summary>Null for the automatic entry or no selection.</summary>
-    static ModelLabelChoice? ModelDisplayLabels(ComboBox box)
+    static ModelLabelChoice? SelectedModelLabel(ComboBox box)
         => box.SelectedItem is ComboBoxItem { Tag: string key } item ? new(key, item.Content as string ?? key) : null;
 
     /// <summary>The system XInput slot of the detected device, or -1 without one.</summary>
-    int getObservedSlot(string key) => models.FirstOrDefault(device => device.Key == key)?.Slot ?? -1;
+    int ObservedSlot(string key) => models.FirstOrDefault(device => device.Key == key)?.Slot ?? -1;
 
     void RefreshPresence() => new ParsecPage(presence, this, peer).Refresh();
     void OpenParsec() => new ParsecPage(presence, this, peer).Open();

@@ -226,8 +226,8 @@ public sealed partial class MainWindow : Window
         secondary.SelectionChanged += (_, _) => ResolveModelLabels(route, secondary, labelFirst, labelSecond, firstLabel);
         var save = Button("Remember player device labels", () =>
         {
-            var first = ModelDisplayLabels(labelFirst);
-            var second = ModelDisplayLabels(labelSecond);
+            var first = SelectedModelLabel(labelFirst);
+            var second = SelectedModelLabel(labelSecond);
             // Rejects a missing choice or the same entry for both players.
             if (first is null || second is null || first == second)
             { feedback.Text = "Choose different matching devices for Player 1 and Player 2."; return; }
@@ -245,8 +245,8 @@ public sealed partial class MainWindow : Window
         var bindingStatus = Theme.Text("", 12, Theme.Muted);
         var bind = Button("Bind selected devices to Player 1 and Player 2", () =>
         {
-            var first = ModelDisplayLabels(labelFirst);
-            var second = ModelDisplayLabels(labelSecond);
+            var first = SelectedModelLabel(labelFirst);
+            var second = SelectedModelLabel(labelSecond);
             if (first is null || second is null || first == second)
             { feedback.Text = "Choose different live controllers for Player 1 and Player 2."; return; }
             try
@@ -254,7 +254,7 @@ public sealed partial class MainWindow : Window
                 Writable();
                 // Builds the exact bindings from the observed slots of the two chosen keys; any
                 // failure here stops the step before either settings file is written.
-                var bindings = CoDeviceBindings.From(getObservedSlot(first.Key), getObservedSlot(second.Key));
+                var bindings = CoDeviceBindings.From(ObservedSlot(first.Key), ObservedSlot(second.Key));
                 // Replaces all four labels: slots 0 and 1 get the chosen keys and slots 2 and 3
                 // are cleared. The label file is written before the binding settings.
                 SaveModelDisplay(new ControllerModelLabels([first.Key, second.Key, null, null]), showModelEstimates);
