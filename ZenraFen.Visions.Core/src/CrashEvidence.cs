@@ -29,7 +29,7 @@ public sealed record CrashEvidence(string ContextSha256, string Correlation, str
         if (!int.TryParse((string?)runtime.Element("ProcessId"), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var pid) || pid <= 0)
             throw new InvalidDataException("A valid crash process identity is required.");
         var observed = observedProcesses.Contains(pid);
-        return new(Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), observed ? "observed-game-process" : "game-crash-folder", type!);
+        return new(Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), observed ? "observed-game-process" : "game-crash-folder", type);
     }
 }
 

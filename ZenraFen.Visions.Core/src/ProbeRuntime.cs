@@ -65,7 +65,7 @@ public static class ProbeRuntime
         // Looks back over every trace for the latest dispatch or snapshot request:
         // dispatch_requested then game_thread_entered gives DispatchPending, while
         // snapshot_requested then game_thread_entered falls through to SnapshotPending.
-        var newest = traces.Cast<Match>().LastOrDefault(m =>
+        var newest = traces.LastOrDefault(m =>
         {
           var value = m.Groups[1].Value;
           return value == "dispatch_requested" || value == "snapshot_requested";

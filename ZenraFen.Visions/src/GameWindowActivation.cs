@@ -27,7 +27,7 @@ internal static class GameWindowActivation
         {
             // GetProcessById throws ArgumentException when the process has exited, and that leads
             // to false below.
-            using var process = Process.GetProcessById(checked((int)image.ProcessId));
+            using var process = Process.GetProcessById(image.ProcessId);
             var window = process.MainWindowHandle;
             if (window == nint.Zero) return false;
             GetWindowThreadProcessId(window, out var windowProcess);

@@ -177,7 +177,7 @@ public sealed partial class MainWindow : Window
             }
             // Only the draft and the button text change; nothing is written until the controls are
             // applied.
-            main.keyboardDraft[control] = key; ((ContentControl)main.keyboardButtons[control]).Content = key;
+            main.keyboardDraft[control] = key; main.keyboardButtons[control].Content = key;
             main.keyboardStatus.Text = "Unsaved controls. Apply with the game closed.";
             dialog.Close();
         }

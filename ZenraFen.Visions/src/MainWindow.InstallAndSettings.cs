@@ -273,10 +273,9 @@ public sealed partial class MainWindow : Window {
     var selected = SelectedDevices();
     var retained = selected.Refresh(connectedMask, gameRunning,
       new[] { mode, first, second, third }.Any(static c => c.IsDropDownOpen), deviceChoicesEdited);
-    // Compared with the assignment type's != operator. An unchanged plan leaves the combos and the
+    // Compared with the assignment record's equality. An unchanged plan leaves the combos and the
     // note untouched.
-    var changed = retained != selected;
-    if (!changed) return;
+    if (retained == selected) return;
     // Raised while the combos are written and cleared in finally, even if a setter throws. Only
     // the three player slots are rewritten, never the mode.
     applyingDeviceChoices = true;

@@ -33,12 +33,11 @@ namespace ZenraFen
             s.Children.Add(cameraApplied);
             // Tuple order is (key, name, help). The key names the entry in cameraFields, and the
             // name doubles as the accessible name of the box.
-            foreach (var item in new[] {
+            foreach (var (key, name, help) in new[] {
                 ("warning", "Distance warning", "When the on-screen distance warning appears."),
                 ("limit", "Maximum separation", "Where further outward movement stops."),
                 ("slow_zone", "Braking range", "How gently outward movement slows near the limit.")})
             {
-                var (key, name, help) = item;
                 s.Children.Add(Theme.Text(name, 15, bold: true));
                 s.Children.Add(Theme.Text(help, 12, Theme.Muted));
                 // MaxLength 4 caps typed input at four characters: 2400 fits, but 10000 cannot be

@@ -301,8 +301,7 @@ public sealed partial class MainWindow : Window
         // Run once at build time so the status text and button states are correct before the first
         // external refresh.
         refresh();
-        var expander = new Expander { Header = "Player device labels, pictures & physical roles", Content = panel, IsExpanded = true, Foreground = Theme.Muted, Margin = new Thickness(0, 8, 0, 4) };
-        return expander;
+        return new Expander { Header = "Player device labels, pictures & physical roles", Content = panel, IsExpanded = true, Foreground = Theme.Muted, Margin = new Thickness(0, 8, 0, 4) };
     }
 
     void RefreshModelDisplay()
@@ -385,7 +384,7 @@ public sealed partial class MainWindow : Window
             // If the remembered key matches no listed model, a placeholder carrying that key is
             // added so saving keeps it. A null remembered key matches the automatic item, so no
             // placeholder is added.
-            if ((ComboBoxItem?)choice.Items.Cast<ComboBoxItem>().FirstOrDefault(item => (string?)item.Tag == remembered) is null)
+            if (choice.Items.Cast<ComboBoxItem>().FirstOrDefault(item => (string?)item.Tag == remembered) is null)
             {
                 choice.Items.Add(new ComboBoxItem { Content = "Previously selected model · not detected now", Tag = remembered });
             }

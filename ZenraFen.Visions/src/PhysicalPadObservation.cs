@@ -66,9 +66,9 @@ internal static class PhysicalPadObservation {
         }
         var folder = Path.GetDirectoryName(RegistryCompanionBinding.ConfigPath);
         if (SelectedModels(folder!) is null) return null;
-        var arguments = new[] { "--prepare-native-physical-pads", Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture) };
         return Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ZenraFen.Visions.exe")) {
-            UseShellExecute = false, CreateNoWindow = true, ArgumentList = { arguments[0], arguments[1] }
+            UseShellExecute = false, CreateNoWindow = true,
+            ArgumentList = { "--prepare-native-physical-pads", Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture) }
         });
     }
 }
