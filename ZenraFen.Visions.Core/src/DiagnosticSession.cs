@@ -145,8 +145,8 @@ public sealed class DiagnosticSession
                 var start = rollover ? 0 : offset;
                 // For example, start 0 and length 300 KiB give a jump of 45056 bytes, so reading
                 // starts 262144 bytes before the end.
-                var jump = Math.Max(0, length - start - 256 * 1024);
-                if (jump > 0) start = length - 256 * 1024;
+                var jump = Math.Max(0, length - start - Diagnostics.MaxTailBytes);
+                if (jump > 0) start = length - Diagnostics.MaxTailBytes;
                 stream.Position = start;
                 var chunk = new byte[length - start];
                 var total = 0;
@@ -248,9 +248,9 @@ public sealed class DiagnosticSession
         }
         else if (remaining > 0) pending = buffer.AsSpan(start).ToArray();
         // Only the newest 80 events are kept, and the older ones add to discarded.
-        if (events.Count > 80)
+        if (events.Count > Diagnostics.MaxEvents)
         {
-            var discard = events.Count - 80;
+            var discard = events.Count - Diagnostics.MaxEvents;
             discarded += discard;
             events.RemoveRange(0, discard);
         }
@@ -292,7 +292,7 @@ public static class GameLocator
         }
         foreach (var root in roots)
         {
-            var manifest = Path.Combine(root, "steamapps", "appmanifest_2490990.acf");
+            var manifest = Path.Combine(root, "steamapps", "appmanifest_" + GameDefinition.AppId + ".acf");
             if (!File.Exists(manifest) || new FileInfo(manifest).Length > 64 * 1024) continue;
             var installMatch = Regex.Match(File.ReadAllText(manifest), "\"installdir\"\\s+\"([^\"]+)\"");
             // Rejecting slashes and colons keeps the combined path inside steamapps/common.

@@ -37,7 +37,7 @@ public static class NativeInputObservation
             throw new InvalidDataException("Current owned installation required.");
         var observation = GameProcessObservation.ReadImage(request.ProcessId);
         if (observation is null || !string.Equals(observation.ImagePath, Path.Combine(binding.GameRoot, "VisionsofMana-Win64-Shipping.exe"), StringComparison.OrdinalIgnoreCase) ||
-            Installer.Hash(observation.ImagePath) != "A6F1875E23D7FF60566C8F174288C93405DEC2356D973ED26D633C8EA8CCF718")
+            Installer.Hash(observation.ImagePath) != Installer.TestedExeHash)
             throw new InvalidDataException("Exact current title process required.");
         using var process = Process.GetProcessById(request.ProcessId);
         // IssuedUtc is in seconds, so it is multiplied by 1000 for Unix milliseconds, and a

@@ -30,7 +30,7 @@ public static class ProbeRuntime
     // phase is 1 to 32 lowercase letters or underscores, the sequence 1 or 2 digits and the time
     // exactly 10 digits.
     var traces = Regex.Matches(text, @"\[VisionsProbe\] TRACE version=" +
-      Regex.Escape("0.1.0-alpha.178") +
+      Regex.Escape(GameDefinition.Version) +
       @" phase=([a-z_]{1,32}) sequence=\d{1,2} time=\d{10}");
     if (traces.Count > 0)
     {
@@ -82,7 +82,7 @@ public static class ProbeRuntime
     }
     // The READY marker must carry the same version as the traces; otherwise the state stays
     // Waiting.
-    return text.Contains("[VisionsProbe] READY 0.1.0-alpha.178",
+    return text.Contains("[VisionsProbe] READY " + GameDefinition.Version,
       StringComparison.Ordinal)
       ? ProbeRuntimeState.Ready : ProbeRuntimeState.Waiting;
   }

@@ -35,7 +35,7 @@ public sealed record RegistryCompanionBinding(int Schema, string Version,
         root = Path.GetFullPath(root); gameRoot = Path.GetFullPath(gameRoot);
         var files = RequiredFiles.Select(name => new PayloadFile(name,
             Installer.Hash(Path.Combine(root, name)))).ToArray();
-        var binding = new RegistryCompanionBinding(1, "0.1.0-alpha.178", gameRoot, root, files);
+        var binding = new RegistryCompanionBinding(1, GameDefinition.Version, gameRoot, root, files);
         binding.Validate();
         return binding;
     }
@@ -50,7 +50,7 @@ public sealed record RegistryCompanionBinding(int Schema, string Version,
         // A running companion always remains writable; that is normal and must not permanently
         // disable registry recovery. Its read-only executable is the code being executed, so only
         // identity/hash metadata is checked rather than compared to its loaded module bytes.
-        if (Schema != 1 || Version != "0.1.0-alpha.178"
+        if (Schema != 1 || Version != GameDefinition.Version
             || !Path.IsPathFullyQualified(GameRoot) || !Path.IsPathFullyQualified(CompanionRoot)
             || Files.Length != RequiredFiles.Length
             || !Files.Select(file => file.Path).ToHashSet(StringComparer.Ordinal)

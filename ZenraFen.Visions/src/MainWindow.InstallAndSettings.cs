@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window {
         // Recognition is an exact hash match of the game executable against one constant. Any
         // other build leaves knownGame false, which keeps installation and launch disabled below.
         knownGame = Installer.Hash(Path.Combine(Root(), "VisionsofMana-Win64-Shipping.exe"))
-          == "A6F1875E23D7FF60566C8F174288C93405DEC2356D973ED26D633C8EA8CCF718";
+          == Installer.TestedExeHash;
         gameState.Text = knownGame ? "Visions of Mana found" : "Different executable · installation blocked";
         inspection = InstalledState.Inspect(Root());
         // The payload comparison runs only for an installed add-on, so a disabled or absent add-on
@@ -178,7 +178,7 @@ public sealed partial class MainWindow : Window {
       if (inspection.CanLaunch) physicalPadObserver = PhysicalPadObservation.Start(physicalPadObserver);
       // UseShellExecute must be true so Windows hands the Steam protocol link to its registered
       // handler instead of treating it as a file to run.
-      Process.Start(new ProcessStartInfo("steam://rungameid/2490990") { UseShellExecute = true });
+      Process.Start(new ProcessStartInfo("steam://rungameid/" + GameDefinition.AppId) { UseShellExecute = true });
       footer.Text = "Steam launch requested · " +
         (recording
           ? "Medium · windowed · recording target 1920 × 1080; verify native pixels before capture"

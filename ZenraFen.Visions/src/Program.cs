@@ -47,7 +47,7 @@ internal static class Program {
         // Preview mode turns on if the flag appears anywhere in the arguments, or if a
         // ui-preview.flag file sits beside the executable.
         var preview = args.Contains("--preview") || File.Exists(Path.Combine(AppContext.BaseDirectory, "ui-preview.flag"));
-        var splash = new SplashWindow("Visions of Mana", "0.1.0-alpha.178");
+        var splash = new SplashWindow("Visions of Mana", GameDefinition.Version);
         app.Startup += async (_, _) => {
             splash.Show();
             // The splash stays up for 2.5 seconds. The main window is shown before the splash
