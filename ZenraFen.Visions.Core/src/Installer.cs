@@ -128,9 +128,9 @@ public sealed class Installer
     {
         string path=Path.Combine(root,ManifestName);if(!File.Exists(path))return null;
         var info=new FileInfo(path);if(info.Length>32*1024||info.Attributes.HasFlag(FileAttributes.ReparsePoint))throw new InvalidDataException("Installation manifest needs manual review.");
-        Installation i=JsonSerializer.Deserialize<Installation>(File.ReadAllText(path))??throw new InvalidDataException("Invalid installation manifest.");
-        if(string.IsNullOrWhiteSpace(i.Version)||i.Version.Length>80||i.State is not("enabled"or"disabled"))throw new InvalidDataException("Invalid installation manifest header.");
-        CheckList(root,i.Files,true);return i;
+        Installation installed=JsonSerializer.Deserialize<Installation>(File.ReadAllText(path))??throw new InvalidDataException("Invalid installation manifest.");
+        if(string.IsNullOrWhiteSpace(installed.Version)||installed.Version.Length>80||installed.State is not("enabled"or"disabled"))throw new InvalidDataException("Invalid installation manifest header.");
+        CheckList(root,installed.Files,true);return installed;
     }
     /// <summary>
     /// True only when an enabled manifest names the same version and the same path-to-hash set as

@@ -147,7 +147,7 @@ public sealed partial class MainWindow : Window
             return owner.models.FirstOrDefault(device => device.Kind == InputKind.Controller && device.Key == key)?.PhysicalModel ?? 0;
         }
 
-        internal void ResetToPackage()
+        internal void UseConfiguredSlots()
         {
             try
             {

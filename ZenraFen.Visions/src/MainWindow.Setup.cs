@@ -274,7 +274,7 @@ public sealed partial class MainWindow : Window
             stack.Children.Add(element);
         var roles = Theme.Stack();
         foreach (var element in new UIElement[] { pickLabel, firstPick, Theme.Text("PLAYER 2 CONTROLLER", 10, Theme.Muted, true), secondPick, bindingStatus,
-            Buttons(Button("Bind physical roles", picker.Apply), Button("Use applied game slots", picker.ResetToPackage), Button("Save player labels", picker.Save)) })
+            Buttons(Button("Bind physical roles", picker.Apply), Button("Use applied game slots", picker.UseConfiguredSlots), Button("Save player labels", picker.Save)) })
             roles.Children.Add(element);
         stack.Children.Add(new Expander { Header = "Physical controller roles", Content = roles, Foreground = Theme.Muted, Margin = new Thickness(0, 8, 0, 8) });
         stack.Children.Add(feedback);
