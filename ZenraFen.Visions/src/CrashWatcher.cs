@@ -24,7 +24,7 @@ internal sealed class CrashWatcher
     /// The observation comes from GameProcessObservation.Read(root), which already matched its image
     /// to the root's game executable, so its process is recorded as it is.
     /// </summary>
-    internal void ObserveProcess(ProcessImageObservation observation, string? root)
+    internal void ObserveProcess(ProcessImageObservation observation)
     {
         lock (gate) observed.Add(observation.ProcessId);
     }

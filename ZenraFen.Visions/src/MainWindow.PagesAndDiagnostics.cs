@@ -300,7 +300,7 @@ namespace ZenraFen
                     // watcher's check runs. An observed process is reported to the watcher before
                     // checking.
                     var observation = targetRoot is null ? null : GameProcessObservation.Read(targetRoot);
-                    if (observation is not null) crashWatcher.ObserveProcess(observation, targetRoot);
+                    if (observation is not null) crashWatcher.ObserveProcess(observation);
                     return (crashWatcher.Check(false), observation is not null);
                 }).ConfigureAwait(true);
                 // The comparison ignores case, so a root differing only in letter case still
